@@ -104,7 +104,10 @@ namespace BlastAdapterBridge
                 // Resolve host if domain name
                 if (ip == null && host != null)
                 {
-                    var addrs = await Dns.GetHostAddressesAsync(host);
+                    // A name that fails to resolve gets the same reply as one with no address.
+                    IPAddress[] addrs;
+                    try { addrs = await Dns.GetHostAddressesAsync(host); }
+                    catch (SocketException) { addrs = new IPAddress[0]; }
                     // Prefer IPv4
                     foreach (var addr in addrs)
                     {
@@ -126,9 +129,21 @@ namespace BlastAdapterBridge
                 }
 
                 // Connect via the adapter IP
-                remote = new TcpClient(new IPEndPoint(s_bindIp, 0));
-                remote.NoDelay = true;
-                await remote.ConnectAsync(ip, port);
+                // A failure to bind or connect is answered with REP=5 (connection refused) or REP=1
+                // (general failure).
+                try
+                {
+                    remote = new TcpClient(new IPEndPoint(s_bindIp, 0));
+                    remote.NoDelay = true;
+                    await remote.ConnectAsync(ip, port);
+                }
+                catch (Exception e)
+                {
+                    bool refused = (e as SocketException)?.SocketErrorCode == SocketError.ConnectionRefused;
+                    byte rep = (byte)(refused ? 5 : 1);
+                    await stream.WriteAsync(new byte[] { 5, rep, 0, 1, 0, 0, 0, 0, 0, 0 }, 0, 10);
+                    return;
+                }
 
                 // Send success reply
                 var reply = new byte[10];
@@ -141,9 +156,11 @@ namespace BlastAdapterBridge
                 var remoteStream = remote.GetStream();
                 var t1 = CopyStreamAsync(stream, remoteStream);
                 var t2 = CopyStreamAsync(remoteStream, stream);
-                // Whichever direction ends first ends the session; the finally block then closes
-                // both sockets, which stops the other copy.
-                await Task.WhenAny(t1, t2);
+                // Each copy passes the end of its source on as a half-close, and the session lasts
+                // until both have ended; a failure in either ends it at once, and the finally block
+                // then closes both sockets, which stops the other copy.
+                await await Task.WhenAny(t1, t2);
+                await Task.WhenAll(t1, t2);
             }
             catch { }
             finally
@@ -165,6 +182,7 @@ namespace BlastAdapterBridge
                 if (n <= 0) break;
                 await dst.WriteAsync(buf, 0, n);
             }
+            ((NetworkStream)dst).Socket.Shutdown(SocketShutdown.Send);
         }
 
         static async Task<int> ReadExactAsync(System.IO.Stream s, byte[] buf, int count)
