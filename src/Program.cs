@@ -51,49 +51,49 @@ namespace BlastAdapterBridge
             try
             {
                 // SOCKS5 greeting: [VER=5, NMETHODS, METHODS...]
-                var greetBuf = new byte[257];
-                int n = await ReadExactAsync(stream, greetBuf, 2);
-                if (n < 2 || greetBuf[0] != 5) return;
+                var buf = new byte[257];
+                int n = await ReadExactAsync(stream, buf, 2);
+                if (n < 2 || buf[0] != 5) return;
 
-                int nMethods = greetBuf[1];
+                int nMethods = buf[1];
                 // The offered methods are only consumed; the reply always selects no
                 // authentication.
-                await ReadExactAsync(stream, greetBuf, nMethods);
+                await ReadExactAsync(stream, buf, nMethods);
                 // Reply: no auth required [VER=5, METHOD=0]
                 await stream.WriteAsync(new byte[] { 5, 0 }, 0, 2);
 
                 // SOCKS5 request: [VER=5, CMD=1(CONNECT), RSV=0, ATYP, ...]
-                n = await ReadExactAsync(stream, greetBuf, 4);
-                if (n < 4 || greetBuf[0] != 5 || greetBuf[1] != 1)
+                n = await ReadExactAsync(stream, buf, 4);
+                if (n < 4 || buf[0] != 5 || buf[1] != 1)
                 {
                     // Only support CONNECT
                     await stream.WriteAsync(new byte[] { 5, 7, 0, 1, 0, 0, 0, 0, 0, 0 }, 0, 10);
                     return;
                 }
 
-                byte atyp = greetBuf[3];
+                byte atyp = buf[3];
                 string host = null;
                 IPAddress ip = null;
                 int port = 0;
 
                 if (atyp == 1) // IPv4
                 {
-                    await ReadExactAsync(stream, greetBuf, 6);
+                    await ReadExactAsync(stream, buf, 6);
                     var addr = new byte[4];
-                    Array.Copy(greetBuf, 0, addr, 0, 4);
+                    Array.Copy(buf, 0, addr, 0, 4);
                     ip = new IPAddress(addr);
                     // The port is big-endian: bytes 0x01, 0xBB give 443.
-                    port = (greetBuf[4] << 8) | greetBuf[5];
+                    port = (buf[4] << 8) | buf[5];
                 }
                 else if (atyp == 3) // Domain name
                 {
-                    await ReadExactAsync(stream, greetBuf, 1);
-                    int domainLen = greetBuf[0];
+                    await ReadExactAsync(stream, buf, 1);
+                    int domainLen = buf[0];
                     // The buffer holds 257 bytes so the longest name, 255 bytes, plus the two port
                     // bytes fits.
-                    await ReadExactAsync(stream, greetBuf, domainLen + 2);
-                    host = Encoding.ASCII.GetString(greetBuf, 0, domainLen);
-                    port = (greetBuf[domainLen] << 8) | greetBuf[domainLen + 1];
+                    await ReadExactAsync(stream, buf, domainLen + 2);
+                    host = Encoding.ASCII.GetString(buf, 0, domainLen);
+                    port = (buf[domainLen] << 8) | buf[domainLen + 1];
                 }
                 else
                 {
