@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -173,7 +174,7 @@ namespace BlastAdapterBridge
             }
         }
 
-        static async Task CopyStreamAsync(System.IO.Stream src, System.IO.Stream dst)
+        static async Task CopyStreamAsync(Stream src, Stream dst)
         {
             var buf = new byte[65536];
             while (true)
@@ -185,7 +186,7 @@ namespace BlastAdapterBridge
             ((NetworkStream)dst).Socket.Shutdown(SocketShutdown.Send);
         }
 
-        static async Task<int> ReadExactAsync(System.IO.Stream s, byte[] buf, int count)
+        static async Task<int> ReadExactAsync(Stream s, byte[] buf, int count)
         {
             int total = 0;
             while (total < count)
